@@ -1,0 +1,195 @@
+using System;
+using System.Runtime.InteropServices;
+
+namespace Microsoft.WinDbg
+{
+    enum EXCEPTION_ACCESS_VIOLATION_MODES : Int32
+    {
+        READ = 0,
+        WRITE = 1,
+        EXECUTE = 8,
+    };
+
+    [Flags]
+    enum EXCEPTION_FLAGS : Int32
+    {
+        EXCEPTION_CONTINUABLE = 0,
+        EXCEPTION_NONCONTINUABLE = 1,
+    };
+
+    enum EXCEPTION_CODES : uint
+    {
+        D3D_CORRUPTION = 0x0000087D,
+        STATUS_THREAD_WAS_SUSPENDED = 0x40000001,
+        STATUS_IMAGE_MACHINE_TYPE_MISMATCH = 0x4000000e,
+        STATUS_FATAL_APP_EXIT = 0x40000015,
+        STATUS_LOG_HARD_ERROR = 0x4000001A,    //# winnt
+        STATUS_WX86_BREAKPOINT = 0x4000001f,
+        STATUS_WX86_EXCEPTION_CONTINUE = 0x40000020,
+        STATUS_WX86_EXCEPTION_LASTCHANCE = 0x40000021,
+        STATUS_IMAGE_MACHINE_TYPE_MISMATCH_EXE = 0x40000023,
+
+        DBG_REPLY_LATER = 0x40010001,
+        DBG_UNABLE_TO_PROVIDE_HANDLE = 0x40010002,
+        DBG_TERMINATE_THREAD = 0x40010003,
+        DBG_TERMINATE_PROCESS = 0x40010004,
+        DBG_CONTROL_C = 0x40010005,
+        DBG_PRINTEXCEPTION_C = 0x40010006,
+        DBG_RIPEXCEPTION = 0x40010007,
+        DBG_CONTROL_BREAK = 0x40010008,
+        DBG_COMMAND_EXCEPTION = 0x40010009,
+
+        MS_VC_EXCEPTION = 0x406D1388,
+
+        EXCEPTION_GUARD_PAGE = 0x80000001,
+        EXCEPTION_DATATYPE_MISALIGNMENT = 0x80000002,
+        EXCEPTION_BREAKPOINT = 0x80000003,
+        EXCEPTION_SINGLE_STEP = 0x80000004,
+
+        STATUS_BUFFER_OVERFLOW = 0x80000005,
+        STATUS_WAKE_SYSTEM_DEBUGGER = 0x80000007,
+        DBG_EXCEPTION_NOT_HANDLED = 0x80010001,
+
+        HOST_E_EXITPROCESS_THREADABORT = 0x80131027,
+        HOST_E_EXITPROCESS_STACKOVERFLOW = 0x8013102B,
+        CLDB_E_TOO_BIG = 0x80131154,
+
+        COR_E_EXECUTIONENGINE = 0x80131506,
+        COR_E_INSUFFICIENTEXECUTIONSTACK = 0x80131578,
+        COR_E_APPLICATION = 0x80131600,
+
+        COR_E_FAILFAST = 0x80131623,
+
+        TICKET_TRACK_MONITOR = 0x8118FFFF,
+
+        //Asserts, internal binary only
+        k_thread_assert_exception = 0xA0415352,
+        k_minidump_stack_walk_exception = 0xA04D5357,
+        k_slim_assert_exception = 0xA0534C4D,
+        k_stack_walk_exception = 0xA053544B,
+        k_unit_test_signal = 0xA0555453,
+        k_watchdog_assert_exception = 0xA0574441,
+
+        STATUS_UNSUCCESSFUL = 0xC0000001,                  //ntsubauth
+        STATUS_NOT_IMPLEMENTED = 0xC0000002,                  //ntsubauth
+        STATUS_INVALID_INFO_CLASS = 0xC0000003,                  //ntsubauth
+        STATUS_INFO_LENGTH_MISMATCH = 0xC0000004,                  //ntsubauth
+
+        EXCEPTION_ACCESS_VIOLATION = 0xC0000005,
+        EXCEPTION_IN_PAGE_ERROR = 0xC0000006,
+        STATUS_PAGEFILE_QUOTA = 0xC0000007,
+        EXCEPTION_INVALID_HANDLE = 0xC0000008,
+
+        STATUS_BAD_INITIAL_STACK = 0xC0000009,
+        STATUS_BAD_INITIAL_PC = 0xC000000A,
+        STATUS_INVALID_CID = 0xC000000B,
+        STATUS_TIMER_NOT_CANCELED = 0xC000000C,
+
+
+        STATUS_INVALID_PARAMETER = 0xC000000D,
+        STATUS_NO_MEMORY = 0xC0000017,
+        EXCEPTION_ILLEGAL_INSTRUCTION = 0xC000001D,
+        STATUS_OBJECT_TYPE_MISMATCH = 0xC0000024,
+        EXCEPTION_NONCONTINUABLE_EXCEPTION = 0xC0000025,
+
+        EXCEPTION_INVALID_DISPOSITION = 0xC0000026,
+        EXCEPTION_ARRAY_BOUNDS_EXCEEDED = 0xC000008C,
+        EXCEPTION_FLT_DENORMAL_OPERAND = 0xC000008D,
+        EXCEPTION_FLT_DIVIDE_BY_ZERO = 0xC000008E,
+        EXCEPTION_FLT_INEXACT_RESULT = 0xC000008F,
+        EXCEPTION_FLT_INVALID_OPERATION = 0xC0000090,
+        EXCEPTION_FLT_OVERFLOW = 0xC0000091,
+        EXCEPTION_FLT_STACK_CHECK = 0xC0000092,
+        EXCEPTION_FLT_UNDERFLOW = 0xC0000093,
+        EXCEPTION_INT_DIVIDE_BY_ZERO = 0xC0000094,
+        EXCEPTION_INT_OVERFLOW = 0xC0000095,
+        EXCEPTION_PRIV_INSTRUCTION = 0xC0000096,
+
+        EXCEPTION_STACK_OVERFLOW = 0xC00000FD,          //##winnt
+        STATUS_DLL_NOT_FOUND = 0xC0000135,
+        STATUS_ORDINAL_NOT_FOUND = 0xC0000138,
+        STATUS_ENTRYPOINT_NOT_FOUND = 0xC0000139,
+        STATUS_CONTROL_C_EXIT = 0xC000013A,
+        STATUS_DLL_INIT_FAILED = 0xC0000142,
+        STATUS_ILLEGAL_FLOAT_CONTEXT = 0xC000014A,
+        EXCEPTION_POSSIBLE_DEADLOCK = 0xC0000194,
+        STATUS_RESOURCE_NOT_OWNED = 0xC0000264,
+        STATUS_ILLEGAL_DLL_RELOCATION = 0xC0000269,
+
+        STATUS_FLOAT_MULTIPLE_FAULTS = 0xC00002B4,             //winnt
+        STATUS_FLOAT_MULTIPLE_TRAPS = 0xC00002B5,    //winnt
+        STATUS_DATATYPE_MISALIGNMENT_ERROR = 0xC00002C5,
+        STATUS_REG_NAT_CONSUMPTION = 0xC00002C9,
+        STATUS_SYSTEM_SHUTDOWN = 0xC00002EB,
+        STATUS_SHUTDOWN_IN_PROGRESS = 0xC00002FE,
+        STATUS_INVALID_IMAGE_WIN_32 = 0xC0000359,
+        STATUS_INVALID_IMAGE_WIN_64 = 0xC000035A,
+
+        STATUS_FAILED_STACK_SWITCH = 0xC0000373,      // winnt
+        STATUS_HEAP_CORRUPTION = 0xC0000374,
+
+        STATUS_STACK_BUFFER_OVERRUN = 0xC0000409,
+
+        STATUS_INVALID_CRUNTIME_PARAMETER = 0xC0000417,
+        STATUS_FATAL_USER_CALLBACK_EXCEPTION = 0xC000041D,
+        STATUS_ASSERTION_FAILURE = 0xC0000420,    //winnt
+        STATUS_VERIFIER_STOP = 0xC0000421,    // winnt
+
+        STATUS_THREADPOOL_HANDLE_EXCEPTION = 0xC000070A,
+        RPC_NT_INVALID_STRING_BINDING = 0xC0020001,
+
+        RPC_NT_WRONG_KIND_OF_BINDING = 0xC0020002,
+
+        RPC_NT_INVALID_BINDING = 0xC0020003,
+
+        EXCEPTION_DELAY_MODULE_NOT_FOUND = 0xC06D007E,     //fakeexcpt
+        EXCEPTION_DELAY_PROC_NOT_FOUND = 0xC06D007F,       //fakeexcpt
+        STATUS_APPLICATION_HANG = 0xCFFFFFFF,              //fakeexcpt
+        CLR_EXCEPTION = 0xE0434352,
+
+        CLR_EXCEPTION_CLR2 = 0xE0434F4D,     //  clr2
+        CLR_EXCEPTION_HIJACK = 0xE0434F4E,    // clr2
+
+        //External Crash Handler Assert
+        k_external_crash_handler_exception = 0xE0454348,
+
+        CPP_UNCAUGHT_THROW = 0xE06D7363,       //  MSFT C++ exception : 0x19930520ul
+
+    };
+
+    [StructLayout(LayoutKind.Sequential, Pack = 16)]
+    struct M128A
+    {
+        public UInt64 Low;
+        public Int64 High;
+    }
+
+    struct EXCEPTION_RECORD64
+    {
+        public EXCEPTION_CODES ExceptionCode;       // DWORD??
+        public EXCEPTION_FLAGS ExceptionFlags;      // DWORD??
+        public UInt64 ExceptionRecord;          // PEXCEPTION_RECORD???
+        public UInt64 ExceptionAddress;         // PVOID???
+        public UInt32 NumberParameters;         // DWORD
+        public UInt32 __unusedAlignment;        // DWORD
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 15, ArraySubType = UnmanagedType.U8)]
+        public UInt64[] ExceptionInformation;   // PVOID???
+    };
+
+    struct EXCEPTION_POINTERS
+    {
+        public IntPtr ExceptionRecord;
+        public IntPtr ContextRecord;
+    };
+
+    struct JIT_DEBUG_INFO
+    {
+        public UInt32 dwSize;
+        public UInt32 dwProcessorArchitecture;
+        public UInt32 dwThreadID;
+        public UInt32 dwReserved0;
+        public UInt64 lpExceptionAddress;
+        public UInt64 lpExceptionRecord;
+        public UInt64 lpContextRecord;
+    };
+}

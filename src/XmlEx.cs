@@ -1,0 +1,50 @@
+using System.Xml;
+
+namespace TicketDbg
+{
+  static class XmlEx
+  {
+    public static string GetValue(XmlDocument document, string nodeName, string defaultValue)
+    {
+      var nodeSet = document.GetElementsByTagName(nodeName);
+      if (0 == nodeSet.Count)
+      {
+        return defaultValue;
+      }
+      string value = nodeSet[0].InnerText;
+      return value;
+    }
+
+    public static int GetValue(XmlDocument document, string nodeName, int defaultValue)
+    {
+      var nodeSet = document.GetElementsByTagName(nodeName);
+      if (0 == nodeSet.Count)
+      {
+        return defaultValue;
+      }
+      string valueSt = nodeSet[0].InnerText;
+      int value = defaultValue;
+      if (!int.TryParse(valueSt, out value))
+      {
+        value = defaultValue;
+      }
+      return value;
+    }
+
+    public static uint GetValue(XmlDocument document, string nodeName, uint defaultValue)
+    {
+      var nodeSet = document.GetElementsByTagName(nodeName);
+      if (0 == nodeSet.Count)
+      {
+        return defaultValue;
+      }
+      string valueSt = nodeSet[0].InnerText;
+      uint value = defaultValue;
+      if (!uint.TryParse(valueSt, out value))
+      {
+        value = defaultValue;
+      }
+      return value;
+    }
+  }
+}
