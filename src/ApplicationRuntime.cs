@@ -39,6 +39,11 @@ namespace TicketDbg
             AddUnique(pairList, pair, comparison);
         }
 
+        public static void Add(this List<NameValuePair> pairList, string name, string value)
+        {
+            pairList.Add(new NameValuePair(name, value));
+        }
+
         public static bool ContainsKey(this List<NameValuePair> pairList, string key, StringComparison comparison = StringComparison.OrdinalIgnoreCase)
         {
             foreach (var x in pairList)

@@ -78,6 +78,13 @@ namespace TicketDbg
 		PreUpload = 30,
 	}
 
+  // The Win32 copy-progress callback codes
+  internal enum CallBackResults : uint
+  {
+    Continue = 0,
+    Cancel = 1
+  }
+
   internal enum UploaderResult
   {
     Ok,

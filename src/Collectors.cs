@@ -1,9 +1,9 @@
 using System;
+using System.IO;
 using System.Management;
 using System.Security;
 using Microsoft.Win32;
 using miniTicketDbg;
-using TicketDbg.SharedTypes.SolutionResult.Events;
 
 namespace TicketDbg
 {
@@ -48,6 +48,31 @@ namespace TicketDbg
         public Collector(string description)
         {
             Description = description;
+        }
+    }
+
+    /// <summary>
+    /// The collectors of this tool; Engine runs each [Collector] method with (Engine engine, string[] args).
+    /// </summary>
+    [DataCollector]
+    static class InternalCollectors
+    {
+        [Collector("Gather hardware details", Tier = CollectorTiers.General)]
+        static void GatherHardwareDetails(Engine engine, string[] args)
+        {
+            // The game's processing.metadata.xml, when there is one, already brought its hwinfo
+            if (engine.SystemInfo == null)
+            {
+                var details = new HardwareDetails();
+                details.Gather(engine.TicketLogDirectory);
+                engine.SystemInfo = details;
+            }
+        }
+
+        [Collector("Copy the crash dump", IncompatibleTargets = CollectorTargets.Live)]
+        static void CopyCrashDump(Engine engine, string[] args)
+        {
+            engine.CopyToLogPath(engine.CrashDumpFullPath, Path.GetFileName(engine.CrashDumpFullPath));
         }
     }
 }

@@ -1278,7 +1278,7 @@ namespace TicketDbg
           try
           {
             ProcessEx.CreateMiniDumpThrow((IntPtr)ProcessHandle, ProcessId, mdmp_FullPath, Utils.MinidumpFlags, this);
-            if (TerminationOption == TerminationFlag.Yes)
+            if (TerminationOption == TerminationFlag.KillProcess)
             {
               if (EventId > 1)
               {
@@ -2117,7 +2117,7 @@ namespace TicketDbg
 
     private void GetModuleInformation(string ticketLogDirectory)
     {
-      if (IsInfoTicket || IsBugNowLite || IsOutOfSync)
+      if (InDmpMode || IsInfoTicket || IsBugNowLite || IsOutOfSync)
       {
         IncrementProgress(ProgressScale.Symbols, 100.0);
         return;

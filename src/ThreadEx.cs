@@ -10,7 +10,7 @@ namespace TicketDbg
     /// <param name="timeout">Milliseconds to attempt to join before aborting thread</param>
     /// <param name="abortFlag">Outside abort request (e.g. user initiated)</param>
     /// <returns>True if join completed Successfully (no abort)</returns>
-    public static bool AbortableJoin(Thread thread, int timeout, ref bool abortFlag)
+    public static bool AbortableJoin(this Thread thread, int timeout, ref bool abortFlag)
     {
       int increment = 50;
       int currentTimeout = 0;

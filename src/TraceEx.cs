@@ -45,7 +45,7 @@ namespace TicketDbg
       }
     }
 
-    public static void TraceInformationException(Exception error, string format, params object[] args)
+    public static void TraceInformationException(this Exception error, string format, params object[] args)
     {
       for (; error.InnerException != null; error = error.InnerException)
       { }
@@ -56,7 +56,7 @@ namespace TicketDbg
       Trace.TraceInformation(sb.ToString());
     }
 
-    public static void TraceWarningException(Exception error, string format, params object[] args)
+    public static void TraceWarningException(this Exception error, string format, params object[] args)
     {
       for (; error.InnerException != null; error = error.InnerException)
       { }
@@ -67,7 +67,7 @@ namespace TicketDbg
       Trace.TraceWarning(sb.ToString());
     }
 
-    public static void TraceErrorException(Exception error, string format, params object[] args)
+    public static void TraceErrorException(this Exception error, string format, params object[] args)
     {
       for (; error.InnerException != null; error = error.InnerException)
       { }
@@ -78,7 +78,7 @@ namespace TicketDbg
       Trace.TraceError(sb.ToString());
     }
 
-    public static void TraceWriteException(Exception error)
+    public static void TraceWriteException(this Exception error)
     {
       var output = new StringBuilder(1024);
 

@@ -4,7 +4,7 @@ namespace TicketDbg
 {
   static class XmlEx
   {
-    public static string GetValue(XmlDocument document, string nodeName, string defaultValue)
+    public static string GetValue(this XmlDocument document, string nodeName, string defaultValue)
     {
       var nodeSet = document.GetElementsByTagName(nodeName);
       if (0 == nodeSet.Count)
@@ -15,7 +15,7 @@ namespace TicketDbg
       return value;
     }
 
-    public static int GetValue(XmlDocument document, string nodeName, int defaultValue)
+    public static int GetValue(this XmlDocument document, string nodeName, int defaultValue)
     {
       var nodeSet = document.GetElementsByTagName(nodeName);
       if (0 == nodeSet.Count)
@@ -31,7 +31,7 @@ namespace TicketDbg
       return value;
     }
 
-    public static uint GetValue(XmlDocument document, string nodeName, uint defaultValue)
+    public static uint GetValue(this XmlDocument document, string nodeName, uint defaultValue)
     {
       var nodeSet = document.GetElementsByTagName(nodeName);
       if (0 == nodeSet.Count)
