@@ -1663,7 +1663,7 @@ namespace TicketDbg
         if (!subDi.Attributes.HasFlag(FileAttributes.ReparsePoint))
         {
           try { subDi.Attributes = FileAttributes.Directory | FileAttributes.Normal; } catch { }
-          this.CleanupUploadFiles(subDi.FullName.ToLower());
+          this.CleanupUploadFiles(subDi.FullName);
         }
       }
     }

@@ -21,7 +21,7 @@ namespace TicketDbg.Tests
   {
     public static readonly string RepoRoot = FindRepoRoot();
     public readonly string Root = Path.Combine(Path.GetTempPath(), "ticketdbg-test-" + Guid.NewGuid().ToString("N"));
-    public string Game { get { return Path.Combine(Root, "game"); } }
+    public string Game { get { return Path.Combine(Root, "Game"); } }
     public string Output = "";
     public string TicketDirectory;
 
