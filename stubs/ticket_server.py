@@ -12,7 +12,7 @@ from http.server import BaseHTTPRequestHandler, HTTPServer
 def find_upload(body, boundary):
     for part in body.split(b"--" + boundary):
         head, sep, data = part.partition(b"\r\n\r\n")
-        disposition = re.search(rb'content-disposition:[^\r\n]*\bname="upload"[^\r\n]*\bfilename="([^"]*)"', head, re.I)
+        disposition = re.search(rb'content-disposition:[^\r\n]*\bname="upload"[^\r\n]*\bfilename="([^\r\n]*)"', head, re.I)
         if sep and disposition:
             return disposition.group(1).decode("utf-8").rsplit("#", 1)[-1], data[:-2] if data.endswith(b"\r\n") else data
     return None, b""
