@@ -51,7 +51,7 @@ namespace TicketDbg
             else
             {
                 System.Diagnostics.Trace.TraceInformation("Hide Button Clicked");
-                this.Close();
+                this.Hide();
             }
         }
     }

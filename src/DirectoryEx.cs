@@ -24,7 +24,14 @@ namespace TicketDbg
       }
       foreach (var directory in source.GetDirectories())
       {
-        errors.AddRange(CopyDirectory(directory, new DirectoryInfo(Path.Combine(target.FullName, directory.Name))));
+        try
+        {
+          errors.AddRange(CopyDirectory(directory, new DirectoryInfo(Path.Combine(target.FullName, directory.Name))));
+        }
+        catch (Exception ex)
+        {
+          errors.Add(ex);
+        }
       }
       return errors;
     }

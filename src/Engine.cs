@@ -1065,7 +1065,7 @@ namespace TicketDbg
               {
                 string value = RawExeFullPath.Replace(@"\\?\", "");
                 int lastDelimiter = value.LastIndexOf(':');
-                if (lastDelimiter != -1)
+                if (lastDelimiter > 1)
                 {
                   ExeFullPath = value.Substring(0, lastDelimiter);
                 }
@@ -1200,7 +1200,7 @@ namespace TicketDbg
         try
         {
           TimeSpan processOSUptimeSpan = DateTime.Now - ProcessObject.StartTime;
-          Trace.TraceInformation("Process Details Up Time: {0}:{1}:{2}.{3}", processOSUptimeSpan.Days, processOSUptimeSpan.Minutes.ToString("D2"), processOSUptimeSpan.Seconds.ToString("D2"), processOSUptimeSpan.Milliseconds.ToString("D3"));
+          Trace.TraceInformation("Process Details Up Time: {0}:{1}:{2}.{3}", (int)processOSUptimeSpan.TotalHours, processOSUptimeSpan.Minutes.ToString("D2"), processOSUptimeSpan.Seconds.ToString("D2"), processOSUptimeSpan.Milliseconds.ToString("D3"));
         }
         catch { }
         try
@@ -1299,7 +1299,7 @@ namespace TicketDbg
             Trace.TraceInformation("Process Clone error: {0} 0x{1:X8}", ex.Title(), ex.NTSTATUS);
           }
         }
-        if (AbortIt) { return; }
+        if (AbortIt) { OnTargetShutdown(); return; }
         Status = StatusCategories.Running;
 
         /* 

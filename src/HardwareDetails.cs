@@ -153,8 +153,8 @@ namespace TicketDbg
             {
               if (String.IsNullOrEmpty(GpuChipset))
               {
-                GpuChipset = ((string)obj["VideoProcessor"]).Trim();
-                GpuMake = ((string)obj["AdapterCompatibility"]).Trim();
+                GpuChipset = ((string)obj["VideoProcessor"])?.Trim();
+                GpuMake = ((string)obj["AdapterCompatibility"])?.Trim();
                 GpuModel = ((string)obj["Description"]).Trim();
                 GpuHorizontalResolution = (uint)obj["CurrentHorizontalResolution"];
                 GpuVerticalResolution = (uint)obj["CurrentVerticalResolution"];
@@ -169,6 +169,7 @@ namespace TicketDbg
         using (var factory = new Factory1())
         {
           foreach (var adapter in factory.Adapters)
+          using (adapter)
           {
             var desc = adapter.Description;
             long totalVram = (long)desc.DedicatedVideoMemory / 1024 / 1024;
@@ -230,7 +231,8 @@ namespace TicketDbg
             "'} WHERE ResultClass=Win32_DiskPartition")
         )
         {
-          foreach (ManagementBaseObject partition in searcher.Get())
+          using (var partitions = searcher.Get())
+          foreach (ManagementBaseObject partition in partitions)
           {
             using (partition)
             {
@@ -242,7 +244,8 @@ namespace TicketDbg
                     @"'} WHERE ResultClass=Win32_DiskDrive")
                 )
               {
-                foreach (var drivePartition in hddSearcher.Get())
+                using (var drives = hddSearcher.Get())
+                foreach (var drivePartition in drives)
                 {
                   using (drivePartition)
                   {

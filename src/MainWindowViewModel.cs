@@ -18,6 +18,7 @@ namespace TicketDbg
             time1.Tick += new EventHandler(CheckForAutoClose);
             time1.Interval = new TimeSpan(0, 0, 0, 0, 500);
             time1.Start();
+            _window.Closed += (sender, e) => time1.Stop();
         }
 
         private Engine _debuggerEngine;
