@@ -161,31 +161,27 @@ namespace TicketDbg
                             {
                                 if (DirectoryEx.GetDirectorySize(entry.FullFilePath, 4) > 0)
                                 {
-                                    ulong zzx = DirectoryEx.GetDirectorySize(entry.FullFilePath);
-                                    zipProgressTotalSize += (long)zzx;
+                                    zipProgressTotalSize += (long)DirectoryEx.GetDirectorySize(entry.FullFilePath);
                                     zipFile.AddDirectory(entry.FullFilePath, Path.GetFileName(entry.FullFilePath));
                                 }
                             }
                             else if (File.Exists(entry.FullFilePath) && FileEx.GetFileSize(entry.FullFilePath) > 0)
                             {
-                                ulong zzx = FileEx.GetFileSize(entry.FullFilePath);
-                                zipProgressTotalSize += (long)zzx;
+                                zipProgressTotalSize += (long)FileEx.GetFileSize(entry.FullFilePath);
 
                                 zipFile.AddEntry(entry.FullFilePath);
                             }
                         }
                     }
                     watch.Stop();
-                    var z = watch.Elapsed;
-                    Trace.TraceInformation("Zip operation finished. Time: {0}", z.ToString(@"hh\:mm\:ss\.fff"));
+                    Trace.TraceInformation("Zip operation finished. Time: {0}", watch.Elapsed.ToString(@"hh\:mm\:ss\.fff"));
 
                     ok = true;
                 }
                 catch (Exception ee)
                 {
                     watch.Stop();
-                    var z = watch.Elapsed;
-                    ee.TraceInformationException("Failed to create zip file. Time: {0}", z.ToString(@"hh\:mm\:ss\.fff"));
+                    ee.TraceInformationException("Failed to create zip file. Time: {0}", watch.Elapsed.ToString(@"hh\:mm\:ss\.fff"));
                     ee.TraceWriteException();
                     ok = false;
                     LastError = ee;
@@ -288,10 +284,10 @@ namespace TicketDbg
             }
 
             watch.Stop();
-            var z = watch.Elapsed;
+            var elapsed = watch.Elapsed;
             if (ok)
             {
-                Trace.TraceInformation("Upload time: {0}, rate: {1:#.0} B/sec", z.ToString(@"hh\:mm\:ss\.fff"), uploadSize / z.TotalSeconds);
+                Trace.TraceInformation("Upload time: {0}, rate: {1:#.0} B/sec", elapsed.ToString(@"hh\:mm\:ss\.fff"), uploadSize / elapsed.TotalSeconds);
             }
             TraceEx.Unindent();
             return ok;
@@ -378,7 +374,7 @@ namespace TicketDbg
             catch (WebException ee)
             {
                 ok = false;
-                response = (HttpWebResponse)ee.Response;
+                response = ee.Response;
                 if (response == null)
                 {
                     Trace.TraceInformation("Server Error: {0}. {1}.", ee.Status, ee.Title());
