@@ -817,7 +817,7 @@ namespace TicketDbg
             _miniDumpVmCurrentSum += CallbackOutput.VmRegion.RegionSize;
           else
 
-            _miniDumpVmTotal += (UInt64)CallbackOutput.VmRegion.RegionSize;
+            _miniDumpVmTotal += CallbackOutput.VmRegion.RegionSize;
           CallbackOutput.Continue = 1;
         }
 
@@ -1277,15 +1277,15 @@ namespace TicketDbg
 
           try
           {
-            ProcessEx.CreateMiniDumpThrow((IntPtr)ProcessHandle, ProcessId, mdmp_FullPath, Utils.MinidumpFlags, this);
+            ProcessEx.CreateMiniDumpThrow(ProcessHandle, ProcessId, mdmp_FullPath, Utils.MinidumpFlags, this);
             if (TerminationOption == TerminationFlag.KillProcess)
             {
               if (EventId > 1)
               {
-                var signaled = Win32.SetEvent(IntPtr.Add(IntPtr.Zero, EventId));
+                Win32.SetEvent(IntPtr.Add(IntPtr.Zero, EventId));
               }
               Trace.TraceInformation("Terminating the process with exit code 0xD1E");
-              Win32.TerminateProcess(ProcessHandle, 3358u);
+              Win32.TerminateProcess(ProcessHandle, 0xD1Eu);
             }
             OnTargetShutdown();
 
@@ -1425,7 +1425,6 @@ namespace TicketDbg
       {
         return "User Aborted";
       }
-      var TicketName = Path.GetFileNameWithoutExtension(ProcessFileName);
       var TicketPath = "unknown";
       var TicketTime = DateTime.Now;
       if (!String.IsNullOrEmpty(this.TicketInfo.Halt))
@@ -1673,7 +1672,7 @@ namespace TicketDbg
       ProcessObject = null;
       if (ProcessHandle != IntPtr.Zero)
       {
-        Win32.CloseHandle((IntPtr)ProcessHandle);
+        Win32.CloseHandle(ProcessHandle);
         ProcessHandle = IntPtr.Zero;
       }
     }
@@ -1830,9 +1829,7 @@ namespace TicketDbg
 
     public T ReadProcessMemory<T>(IntPtr hProcess, UInt64 lpBaseAddress) where T : new()
     {
-      T retVal = new T();
-      retVal = Win32.ReadProcessMemory<T>(hProcess, (UIntPtr)lpBaseAddress);
-      return retVal;
+      return Win32.ReadProcessMemory<T>(hProcess, (UIntPtr)lpBaseAddress);
     }
 
     public bool ReadProcessMemory(IntPtr hProcess, UIntPtr lpBaseAddress, IntPtr lpBuffer, Int32 dwSize, out Int32 lpNumberOfBytesRead)
