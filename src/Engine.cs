@@ -2478,13 +2478,13 @@ namespace TicketDbg
 
         DateTime now = DateTime.Now;
         TimeSpan keepTime = new TimeSpan(days, hours, minutes, seconds);
-        TimeSpan FromStateMinGrace = new TimeSpan(1, 0, 0, 0);
+        TimeSpan inProgressGrace = new TimeSpan(1, 0, 0, 0);
 
         foreach (String dir in dirs)
         {
           var diDirCreated = Directory.GetCreationTime(dir);
           var stillRunning = PathEx.Combine(dir, "tt.InProgress.txt");
-          if (File.Exists(stillRunning) && (now - new FileInfo(stillRunning).CreationTime) < FromStateMinGrace)
+          if (File.Exists(stillRunning) && (now - new FileInfo(stillRunning).CreationTime) < inProgressGrace)
           {
             continue;
           }
