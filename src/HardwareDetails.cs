@@ -204,8 +204,7 @@ namespace TicketDbg
                   RamSpeed = (uint)obj["Speed"];
                 }
                 totalCapacity += (ulong)obj["Capacity"];
-                var DeviceLocator = ((string)obj["BankLabel"]).Trim();
-                bankSet.Add(DeviceLocator);
+                bankSet.Add(((string)obj["BankLabel"]).Trim());
               }
               RamDimmCount += 1;
             }
