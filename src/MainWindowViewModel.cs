@@ -14,11 +14,11 @@ namespace TicketDbg
             _window = window;
 
             // Poll the engine state to close the window once the work is over
-            var time1 = new DispatcherTimer();
-            time1.Tick += new EventHandler(CheckForAutoClose);
-            time1.Interval = new TimeSpan(0, 0, 0, 0, 500);
-            time1.Start();
-            _window.Closed += (sender, e) => time1.Stop();
+            var timer = new DispatcherTimer();
+            timer.Tick += new EventHandler(CheckForAutoClose);
+            timer.Interval = new TimeSpan(0, 0, 0, 0, 500);
+            timer.Start();
+            _window.Closed += (sender, e) => timer.Stop();
         }
 
         private Engine _debuggerEngine;
