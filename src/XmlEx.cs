@@ -11,8 +11,7 @@ namespace TicketDbg
       {
         return defaultValue;
       }
-      string value = nodeSet[0].InnerText;
-      return value;
+      return nodeSet[0].InnerText;
     }
 
     public static int GetValue(this XmlDocument document, string nodeName, int defaultValue)
